@@ -1,0 +1,103 @@
+using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Mvc.Filters;
+using net.xBei.WebApi.Repository;
+using System;
+using System.Diagnostics;
+
+namespace net.xBei.WebApi.Filters
+{
+    /// <summary>
+    /// API性能测试
+    /// </summary>
+    public class ApiTimerFilter : IActionFilter
+    {
+        /// <summary>
+        /// The Stopwatch and start time are instance fields, so one filter instance must not serve
+        /// overlapping requests; register it per request.
+        /// </summary>
+        EventService eventService;
+        public const string EventKey = "ApiLogger";
+        private readonly Stopwatch Timmer; //计时器，用来记录方法执行时间
+        private DateTime begin;
+        public ApiTimerFilter(EventService eventService)
+        {
+            this.eventService = eventService;
+            Timmer = new Stopwatch();
+        }
+        /// <summary>
+        /// 在Action执行之后
+        /// </summary>
+        /// <param name="context"></param>
+        public void OnActionExecuted(ActionExecutedContext context)
+            => ActionExecuted(context.ActionDescriptor as ControllerActionDescriptor);
+
+        /// <summary>
+        /// The cast result is not checked, so a non-controller action would throw here.
+        /// </summary>
+        private void ActionExecuted(ControllerActionDescriptor methodInfo)
+        {
+            Timmer.Stop();
+            //记录统计数据
+            eventService.FireAsync(EventKey, new EventData
+            {
+                Service = GetService(methodInfo.DisplayName?.Trim()),
+                Controller = methodInfo.ControllerName,
+                Action = methodInfo.ActionName,
+                DisplayName = methodInfo.DisplayName,
+                Route = methodInfo.AttributeRouteInfo?.Template ?? string.Empty,
+                Start = begin,
+                Elapsed = Timmer.Elapsed,
+            });
+        }
+
+        /// <summary>
+        /// 解析结束时间段执行的服务器API
+        /// 如：Method (Project)
+        /// </summary>
+        /// <param name="str"></param>
+        /// <returns></returns>
+        private static string GetService(string str)
+        {
+            if (string.IsNullOrWhiteSpace(str))
+            {
+                return string.Empty;
+            }
+
+            // Example: "Api.Users.Get (MyProject)" yields "MyProject", assuming the string ends
+            // with ')'.
+            int start = str.IndexOf('(');
+
+            // With no '(' or a '(' at index 0, the full string is returned unchanged.
+            if (start > 0)
+            {
+                var tmp = str[(start + 1)..];
+                return tmp[0..^1];
+            }
+            return str;
+        }
+
+        /// <summary>
+        /// 在Action执行之前
+        /// </summary>
+        /// <param name="context"></param>
+        public void OnActionExecuting(ActionExecutingContext context)
+        {
+            begin = DateTime.UtcNow;
+            Timmer.Start();
+        }
+        /// <summary>
+        /// 收集统计数据的类
+        /// </summary>
+        public struct EventData
+        {
+            public string Service;      //结尾服务器API
+            public string Controller;   //主控制器
+            public string Action;       //Action
+            public string DisplayName;  //全名
+            public string Route;        //路由
+            public DateTime Start;
+            public TimeSpan Elapsed;
+        }
+    }
+
+}

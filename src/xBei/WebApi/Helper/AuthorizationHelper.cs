@@ -1,0 +1,24 @@
+#nullable enable
+using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
+using Microsoft.IdentityModel.Tokens;
+
+namespace net.xBei.WebApi.Helper
+{
+    public static class AuthorizationHelper
+    {
+        public static string? GetSid(this ClaimsPrincipal user)
+            => user.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/sid");
+
+        /// <summary>
+        /// Returns dv when the claim is missing, blank or not an int.
+        /// </summary>
+        public static int GetIntValue(this ClaimsPrincipal user, string claimType, int dv)
+        {
+            string? v = user.FindFirstValue(claimType);
+            return string.IsNullOrWhiteSpace(v) || !int.TryParse(v, out int r)
+                ? dv
+                : r;
+        }
+    }
+}
