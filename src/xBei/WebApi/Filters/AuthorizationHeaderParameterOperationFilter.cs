@@ -20,7 +20,7 @@ namespace net.xBei.WebApi.Filters
         public void Apply(OpenApiOperation operation, OperationFilterContext context)
         {
             var apiDescription = context.ApiDescription;
-            IList<FilterDescriptor> filterDescriptors = apiDescription.ActionDescriptor.FilterDescriptors;
+            IList<Microsoft.AspNetCore.Mvc.Filters.FilterDescriptor> filterDescriptors = apiDescription.ActionDescriptor.FilterDescriptors;
 
             // Only global or endpoint filters of type AuthorizeFilter count; AllowAnonymous
             // anywhere turns the marking off.

@@ -20,11 +20,12 @@ namespace net.xBei.WebApi.FrameworkExtensions
         /// <param name="services"></param>
         public static IServiceCollection SetupMvc(this IServiceCollection services)
         {
-            // The validation filter is registered globally, so it runs for every controller
-            // action.
+            // The validation and exception filters are registered globally, so they run for every
+            // controller action.
             services.AddControllers(option =>
             {
                 option.Filters.Add<ValidationFilter>();
+                option.Filters.Add<ExceptionFilterAttribute>();
             }).AddJsonOptions(options =>
             {
                 // Null properties are left out of JSON responses, so clients must treat a missing

@@ -131,7 +131,7 @@ namespace net.xBei.WebApi.Repository
         /// Matches only function handlers whose delegate equals the one given. The key entry is
         /// removed once its list becomes empty.
         /// </summary>
-        public EventService RemoveEvent<T>(string eventKey, Func<T, bool> handler)
+        public EventService RemoveEvent<T>(string eventKey, Func<T, Task<bool>> handler)
         {
             if (!this.events.ContainsKey(eventKey))
             {
@@ -148,9 +148,7 @@ namespace net.xBei.WebApi.Repository
             }
             foreach (object data in v)
             {
-                // The comparison is with a Func<T, bool> while the stored handler is a Func<T,
-                // Task<bool>>, so the argument must be the same delegate object for Equals to
-                // hold.
+                // The argument must be the same delegate that was passed to On for Equals to hold.
                 if (data is Event<T> tEvent
                     && tEvent.ServiceType == EventServiceType.Function
                     && tEvent.Handler.Equals(handler)

@@ -3,11 +3,11 @@ using System.Threading.Tasks;
 
 using Microsoft.AspNetCore.Http;
 
-using net.syreRa.Helper;
-using net.syreRa.Models;
-using net.syreRa.WebApi.Helper;
+using net.xBei.Helper;
+using net.xBei.Models;
+using net.xBei.WebApi.Helper;
 
-namespace net.syreRa.WebApi.Repository
+namespace net.xBei.WebApi.Repository
 {
     /// <summary>
     /// 授权信息仓库，内部依赖<see cref="IHttpContextAccessor"/>以获取授权信息

@@ -2,7 +2,7 @@ using AutoMapper;
 
 using Microsoft.Extensions.Logging;
 
-namespace net.syreRa.WebApi.Repository
+namespace net.xBei.WebApi.Repository
 {
     /// <summary>
     /// 基础仓库，内部依赖自动映射工具<seealso cref="IMapper"/>和控制器日志记录工具<seealso cref="ILogger"/>

@@ -9,12 +9,12 @@ using System.Threading.Tasks;
 
 using Microsoft.Extensions.Logging;
 
-using net.syreRa.Helper;
-using net.syreRa.Models.json;
-using net.syreRa.WebApi.Configurations;
-using net.syreRa.WebApi.Helper;
+using net.xBei.Helper;
+using net.xBei.Models.json;
+using net.xBei.WebApi.Configurations;
+using net.xBei.WebApi.Helper;
 
-namespace net.syreRa.WebApi.Repository
+namespace net.xBei.WebApi.Repository
 {
     /// <summary>
     /// Web Api调用器
@@ -326,9 +326,8 @@ namespace net.syreRa.WebApi.Repository
                     return response;
                 }
 
-                // This is a plain Exception, not ApiCallerException, so callers such as CatchAsync
-                // and ExecuteResultAsync log it and rethrow instead of turning it into a response.
-                throw new Exception(str);
+                // ApiCallerException, so CatchAsync and ExecuteResultAsync turn it into a response.
+                throw new ApiCallerException(r.RequestMessage, r, str);
             }
             catch
             {
