@@ -45,7 +45,7 @@ namespace net.xBei.WebApi.Repository
         public static string GenerateToken(IEnumerable<Claim> claims, string tokenSecret, int expires)
         {
             var token = new JwtSecurityToken(
-                claims: claims.Where(c => c.Type is not (JwtRegisteredClaimNames.Exp or JwtRegisteredClaimNames.Nbf or JwtRegisteredClaimNames.Iat)),
+                claims: claims,
                 expires: DateTime.UtcNow.AddSeconds(expires),
                 signingCredentials: new SigningCredentials(new SymmetricSecurityKey(Encoding.ASCII.GetBytes(tokenSecret)), SecurityAlgorithms.HmacSha256));
             return new JwtSecurityTokenHandler().WriteToken(token);
