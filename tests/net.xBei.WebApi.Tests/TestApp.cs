@@ -76,6 +76,7 @@ namespace net.xBei.WebApi.Tests
     {
         public const string Secret = "net.xBei.WebApi.Tests-secret-0123456789";
         public static PermissionRequest LastPermission;
+        public static IServiceProvider Services;
         private static readonly Lazy<Task<HttpClient>> shared = new(() => StartAsync());
         public static Task<HttpClient> Shared => shared.Value;
 
@@ -124,6 +125,7 @@ namespace net.xBei.WebApi.Tests
         {
             var app = Build(setupUserPermissionCheck);
             await app.StartAsync();
+            Services ??= app.Services;
             return new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri(app.Urls.First()) };
         }
 

@@ -65,7 +65,7 @@ namespace net.xBei.WebApi.Tests
             var path = Path.GetTempFileName();
             System.IO.File.WriteAllText(path, "content");
             Response.Headers["X-Path"] = path;
-            return new FileResponse(path, "text/plain", "报告 1.txt");
+            return new FileResponse(path, "text/plain", "报告.txt");
         }
 
         [HttpGet("bytes")]

@@ -27,7 +27,7 @@ namespace net.xBei.WebApi.Filters
             bool AuthorizeAttrs = filterDescriptors.Select(filterInfo => filterInfo.Filter)
                .Any(filter => filter is AuthorizeFilter);
             bool AllowAnonymousAttrs = filterDescriptors.Select(filterInfo => filterInfo.Filter)
-                .Any(filter => filter is IAllowAnonymousFilter);
+                .Any(filter => filter is IAllowAnonymousFilter) || apiDescription.ActionDescriptor.EndpointMetadata.Any(item => item is IAllowAnonymous);
 
             if (AuthorizeAttrs && !AllowAnonymousAttrs)
             {
