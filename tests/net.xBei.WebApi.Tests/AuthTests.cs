@@ -1,4 +1,6 @@
 using System.Net;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Authorization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using net.xBei.WebApi.FrameworkExtensions;
@@ -123,13 +125,14 @@ namespace net.xBei.WebApi.Tests
         }
 
         [Fact]
-        public async Task Backend_policy_uses_the_permission_check_passed_in()
+        public async Task Backend_policy_uses_the_permission_check_passed_in_also_under_a_global_AuthorizeFilter()
         {
             var asked = new List<string>();
-            var client = await TestApp.StartAsync(services => services.AddSingleton<IUserPermissionCheck>(new OnlyUser6(asked)));
+            var client = await TestApp.StartAsync(services => services.AddSingleton<IUserPermissionCheck>(new OnlyUser6(asked)),
+                builder => builder.Services.Configure<MvcOptions>(options => options.Filters.Add(new AuthorizeFilter())));
             Assert.Equal(HttpStatusCode.OK, (await client.SendAsync("t/backend", await TestApp.SignInAsync(6, 1))).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await client.SendAsync("t/backend", await TestApp.SignInAsync(5, 1))).StatusCode);
-            Assert.Equal(["6 Test Backend A", "5 Test Backend A"], asked);
+            Assert.Equal(["6 Test Backend A", "6 Test Backend A", "5 Test Backend A"], asked);
         }
 
         [Fact]

@@ -121,9 +121,9 @@ namespace net.xBei.WebApi.Tests
             return app;
         }
 
-        public static async Task<HttpClient> StartAsync(Action<IServiceCollection> setupUserPermissionCheck = null)
+        public static async Task<HttpClient> StartAsync(Action<IServiceCollection> setupUserPermissionCheck = null, Action<WebApplicationBuilder> configure = null)
         {
-            var app = Build(setupUserPermissionCheck);
+            var app = Build(setupUserPermissionCheck, configure);
             await app.StartAsync();
             Services ??= app.Services;
             return new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri(app.Urls.First()) };

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Mvc.Filters;
 using net.xBei.Helper;
 using net.xBei.Models;
 using net.xBei.WebApi.Helper;
@@ -33,7 +34,14 @@ namespace net.xBei.WebApi.Repository
         protected override async Task HandleRequirementAsync(AuthorizationHandlerContext context, BackendRequirement requirement)
         {
             var userType = EnumHelper.GetEnum(context.User.GetIntValue("userType", 0), CommonConsts.UserType.GUEST);
-            if (!userType.HasFlag(CommonConsts.UserType.BACKEND) || context.Resource is not HttpContext httpContext)
+            // The authorization middleware hands in the HttpContext, a global AuthorizeFilter its filter context.
+            var httpContext = context.Resource switch
+            {
+                HttpContext http => http,
+                AuthorizationFilterContext filter => filter.HttpContext,
+                _ => null,
+            };
+            if (!userType.HasFlag(CommonConsts.UserType.BACKEND) || httpContext == null)
             {
                 return;
             }
