@@ -29,8 +29,8 @@ namespace net.xBei.WebApi.Tests
             var admin = (await (await client.SendAsync("t/me", await TestApp.SignInAsync(7, userType: 1, role: "Admin"))).JsonAsync())["data"];
             Assert.Equal((7, 7, false, true, true), ((int)admin["userId"], (int)admin["repoUserId"], (bool)admin["isSystemUser"], (bool)admin["admin"], (bool)admin["backUser"]));
 
-            var other = (await (await client.SendAsync("t/me?other=7", await TestApp.SignInAsync(8))).JsonAsync())["data"];
-            Assert.Equal((8, false, true, false), ((int)other["userId"], (bool)other["admin"], (bool)other["otherAdmin"], (bool)other["backUser"]));
+            var other = (await (await client.SendAsync("t/me?other=7", await TestApp.SignInAsync(8, userType: 1))).JsonAsync())["data"];
+            Assert.Equal((8, false, true, true, false), ((int)other["userId"], (bool)other["admin"], (bool)other["otherAdmin"], (bool)other["backUser"], (bool)other["otherBackUser"]));
 
             var system = (await (await client.SendAsync("t/me", TestApp.Token("ThisIsSystemUser", userType: 1, role: "Admin"))).JsonAsync())["data"];
             Assert.Equal((0, true, true, false, false), ((int)system["userId"], (bool)system["isSystemUser"], (bool)system["repoSystemUser"], (bool)system["admin"], (bool)system["backUser"]));
@@ -80,7 +80,9 @@ namespace net.xBei.WebApi.Tests
         {
             var client = await TestApp.Shared;
             var token = await TestApp.SignInAsync(5);
-            Assert.StartsWith("token=" + token, (await client.SendAsync("t/me", token)).Headers.GetValues("Set-Cookie").Single());
+            var cookie = (await client.SendAsync("t/me", token)).Headers.GetValues("Set-Cookie").Single();
+            Assert.StartsWith("token=" + token, cookie);
+            Assert.Contains("httponly", cookie);
             Assert.False((await client.SendAsync("api/me", token)).Headers.Contains("Set-Cookie"));
         }
 

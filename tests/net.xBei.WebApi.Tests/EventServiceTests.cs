@@ -25,6 +25,43 @@ namespace net.xBei.WebApi.Tests
         }
 
         [Fact]
+        public async Task Concurrent_registrations_and_fires_lose_nothing()
+        {
+            int fired = 0, replayed = 0;
+            var keys = Enumerable.Range(0, 2000).Select(i => "k" + i).ToArray();
+            using var together = new Barrier(2);
+            await Task.WhenAll(Task.Run(Register), Task.Run(Register));
+            await Task.WhenAll(Task.Run(Hold), Task.Run(Hold));
+            foreach (var k in keys)
+            {
+                await events.FireAsync(k, 1);
+                events.On<int>("h", "held" + k, _ => Task.FromResult(Interlocked.Increment(ref replayed) > 0));
+            }
+            for (int i = 0; i < 50 && replayed < fired; i++)
+            {
+                await Task.Delay(20);
+            }
+            Assert.Equal((2 * keys.Length, 2 * keys.Length), (fired, replayed));
+
+            void Register()
+            {
+                foreach (var k in keys)
+                {
+                    together.SignalAndWait();
+                    events.On<int>("h", k, _ => Task.FromResult(Interlocked.Increment(ref fired) > 0));
+                }
+            }
+            async Task Hold()
+            {
+                foreach (var k in keys)
+                {
+                    together.SignalAndWait();
+                    await events.FireAsync("held" + k, 1);
+                }
+            }
+        }
+
+        [Fact]
         public async Task RemoveEvent_by_key_and_by_handler()
         {
             int a = 0, b = 0;

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Mvc.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OpenApi.Models;
 using net.xBei.WebApi.Filters;
+using net.xBei.WebApi.Models.Response;
 using net.xBei.WebApi.Repository;
 using Swashbuckle.AspNetCore.Swagger;
 using Xunit;
@@ -87,7 +88,7 @@ namespace net.xBei.WebApi.Tests
             var client = await TestApp.Shared;
             var response = await client.SendAsync("t/download");
             Assert.Equal("content", await response.Content.ReadAsStringAsync());
-            Assert.Equal("报告.txt", response.Content.Headers.ContentDisposition.FileNameStar);
+            Assert.Equal("月 报告.txt", response.Content.Headers.ContentDisposition.FileNameStar);
             var path = response.Headers.GetValues("X-Path").Single();
             for (int i = 0; i < 50 && File.Exists(path); i++)
             {
@@ -97,7 +98,8 @@ namespace net.xBei.WebApi.Tests
 
             var bytes = await client.SendAsync("t/bytes");
             Assert.Equal("abc", await bytes.Content.ReadAsStringAsync());
-            Assert.Equal("a+b.txt", bytes.Content.Headers.ContentDisposition.FileName);
+            Assert.Equal("a b.txt", bytes.Content.Headers.ContentDisposition.FileNameStar);
+            Assert.Equal("a b.txt", ((FileStreamResult)FileResponse.Create(Stream.Null, "text/plain", "a b.txt")).FileDownloadName);
         }
 
         [Fact]

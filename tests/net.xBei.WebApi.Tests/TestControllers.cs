@@ -23,7 +23,7 @@ namespace net.xBei.WebApi.Tests
         public async Task<IActionResult> Me(int other = 0)
         {
             var repo = (AuthorizationRepository)AuthorizationRepository;
-            return Success(new { UserId, IsSystemUser, repoUserId = repo.UserId, repoSystemUser = repo.IsSystemUser, admin = await IsAdminAsync(), otherAdmin = await IsAdminAsync(other), backUser = await IsBackUserAsync() });
+            return Success(new { UserId, IsSystemUser, repoUserId = repo.UserId, repoSystemUser = repo.IsSystemUser, admin = await IsAdminAsync(), otherAdmin = await IsAdminAsync(other), backUser = await IsBackUserAsync(), otherBackUser = await IsBackUserAsync(other) });
         }
 
         [HttpGet("permission")]
@@ -65,7 +65,7 @@ namespace net.xBei.WebApi.Tests
             var path = Path.GetTempFileName();
             System.IO.File.WriteAllText(path, "content");
             Response.Headers["X-Path"] = path;
-            return new FileResponse(path, "text/plain", "报告.txt");
+            return new FileResponse(path, "text/plain", "月 报告.txt");
         }
 
         [HttpGet("bytes")]

@@ -43,9 +43,9 @@ namespace net.xBei.WebApi.Filters
                  */
 
                 operation.Parameters ??= new List<OpenApiParameter>();
-                // Add throws if the operation already lists a 401 or 403 response.
-                operation.Responses.Add(StatusCodes.Status401Unauthorized.ToString(), new OpenApiResponse { Description = "Unauthorized" });
-                operation.Responses.Add(StatusCodes.Status403Forbidden.ToString(), new OpenApiResponse { Description = "Forbidden" });
+                // A 401 or 403 response the operation already lists is kept.
+                operation.Responses.TryAdd(StatusCodes.Status401Unauthorized.ToString(), new OpenApiResponse { Description = "Unauthorized" });
+                operation.Responses.TryAdd(StatusCodes.Status403Forbidden.ToString(), new OpenApiResponse { Description = "Forbidden" });
                 operation.Security ??= new List<OpenApiSecurityRequirement>();
                 operation.Security.Add(new OpenApiSecurityRequirement {
                         {

@@ -213,6 +213,8 @@ namespace net.xBei.WebApi.FrameworkExtensions
             {
                 Expires = expires,
                 Domain = context.Request.Host.Host,
+                HttpOnly = true,
+                Secure = context.Request.IsHttps,
                 SameSite = SameSiteMode.Lax //SameSiteMode.Unspecified : 不指定SameSite安全性，兼容性更强；SameSiteMode.Lax：防止 CSRF 攻击的安全性更高, SameSiteMode.None
             });
         }

@@ -109,9 +109,9 @@ namespace net.xBei.WebApi.Repository
         /// <returns></returns>
         public Task<bool> IsBackUserAsync(int userId)
         {
-            // The userType claim is read from the current user's principal even when another
-            // userId is passed in, so the id only passes the check when it is at least 1.
-            var result = userId >= 1 && HttpContext != null && EnumHelper.GetEnum(AuthorizationHelper.GetIntValue(HttpContext.User, "userType", 0), CommonConsts.UserType.GUEST)
+            // The userType claim belongs to the current user's principal, so only the current
+            // user's id can pass the check.
+            var result = userId >= 1 && HttpContext != null && userId == UserId && EnumHelper.GetEnum(AuthorizationHelper.GetIntValue(HttpContext.User, "userType", 0), CommonConsts.UserType.GUEST)
                 .HasFlag(CommonConsts.UserType.BACKEND);
 
             return Task.FromResult(result);

@@ -14,8 +14,8 @@ namespace net.xBei.WebApi.Repository
     public class EventService
     {
         /// <summary>
-        /// Cached result of the Services getter; every On call resets it to null so the next read
-        /// rebuilds it.
+        /// Cached result of the Services getter; every On and RemoveEvent call resets it to null so
+        /// the next read rebuilds it.
         /// </summary>
         private IEnumerable<IEventService>? services;
 
@@ -69,11 +69,12 @@ namespace net.xBei.WebApi.Repository
         internal EventService On<T>(Event<T> eventHandler)
         {
             this.services = null;
-            // Get-or-create followed by TryAdd: when the key already exists TryAdd fails, but the
-            // existing list has already received the handler.
-            var eventBinds = this.events.TryGetValue(eventHandler.EventKey, out List<object>? v) ? v : new List<object>();
-            eventBinds.Add(eventHandler);
-            this.events.TryAdd(eventHandler.EventKey, eventBinds);
+            // One list per key, locked while it changes or FireAsync copies it.
+            var eventBinds = this.events.GetOrAdd(eventHandler.EventKey, _ => new List<object>());
+            lock (eventBinds)
+            {
+                eventBinds.Add(eventHandler);
+            }
             logger.LogInformation("EventService 注册 {EventName}（{EventKey}）", eventHandler.Name, eventHandler.EventKey);
             if (this.eventList.IsEmpty)
             {
@@ -86,22 +87,25 @@ namespace net.xBei.WebApi.Repository
                 return this;
             }
             logger.LogInformation("EventService {EventName} （{EventKey}）有历史触发", eventHandler.Name, eventHandler.EventKey);
-            foreach (var data in dataList)
+            lock (dataList)
             {
-                try
+                foreach (var data in dataList)
                 {
-                    // Replays run on the thread pool, so On returns before they finish. A cast or
-                    // handler failure surfaces inside the task, not in this try block.
+                    // Replays run on the thread pool, so On returns before they finish; a cast or
+                    // handler failure is logged inside the task.
                     _ = Task.Run(async () =>
                     {
-                        // FireAsync sends the data to every handler registered under the key at
-                        // that moment, not only this one.
-                        await this.FireAsync(eventHandler.EventKey, (T)data);
+                        try
+                        {
+                            // FireAsync sends the data to every handler registered under the key at
+                            // that moment, not only this one.
+                            await this.FireAsync(eventHandler.EventKey, (T)data);
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.LogError(ex, "EventService 触发 {EventName}（{EventKey}） 失败", eventHandler.Name, eventHandler.EventKey);
+                        }
                     });
-                }
-                catch (Exception ex)
-                {
-                    logger.LogError(ex, "EventService 触发 {EventName}（{EventKey}） 失败", eventHandler.Name, eventHandler.EventKey);
                 }
             }
             return this;
@@ -115,6 +119,7 @@ namespace net.xBei.WebApi.Repository
         /// </summary>
         public EventService RemoveEvent(string eventName)
         {
+            this.services = null;
             if (!this.events.ContainsKey(eventName))
             {
                 return this;
@@ -133,6 +138,7 @@ namespace net.xBei.WebApi.Repository
         /// </summary>
         public EventService RemoveEvent<T>(string eventKey, Func<T, Task<bool>> handler)
         {
+            this.services = null;
             if (!this.events.ContainsKey(eventKey))
             {
                 return this;
@@ -146,19 +152,22 @@ namespace net.xBei.WebApi.Repository
             {
                 return this;
             }
-            foreach (object data in v)
+            lock (v)
             {
-                // The argument must be the same delegate that was passed to On for Equals to hold.
-                if (data is Event<T> tEvent
-                    && tEvent.ServiceType == EventServiceType.Function
-                    && tEvent.Handler.Equals(handler)
-                    )
+                foreach (object data in v)
                 {
-                    v.Remove(data);
-                    logger.LogInformation("注销事件：{eventName}", eventKey);
-                    // Breaking right after the Remove keeps the foreach from reading the list
-                    // after it has changed.
-                    break;
+                    // The argument must be the same delegate that was passed to On for Equals to hold.
+                    if (data is Event<T> tEvent
+                        && tEvent.ServiceType == EventServiceType.Function
+                        && tEvent.Handler.Equals(handler)
+                        )
+                    {
+                        v.Remove(data);
+                        logger.LogInformation("注销事件：{eventName}", eventKey);
+                        // Breaking right after the Remove keeps the foreach from reading the list
+                        // after it has changed.
+                        break;
+                    }
                 }
             }
             if (v.Count == 0)
@@ -183,7 +192,12 @@ namespace net.xBei.WebApi.Repository
             {
                 if (this.events.TryGetValue(eventKey, out List<object>? v))
                 {
-                    foreach (var item in v)
+                    object[] items;
+                    lock (v)
+                    {
+                        items = v.ToArray();
+                    }
+                    foreach (var item in items)
                     {
                         // Each handler gets up to 3 attempts. Success means it did not throw; the
                         // bool it returns is ignored.
@@ -218,9 +232,11 @@ namespace net.xBei.WebApi.Repository
                 logger.LogWarning("EventService 触发 {eventName} 失败 -- 没有对应的事件。{data}", eventKey, JsonHelper.ToJson(data));
                 // Same get-or-create pattern as On; the first fire for a key creates the list that
                 // later fires append to.
-                var arr = this.eventList.TryGetValue(eventKey, out List<object>? list) ? list : new List<object>();
-                arr.Add(data);
-                this.eventList.TryAdd(eventKey, arr);
+                var arr = this.eventList.GetOrAdd(eventKey, _ => new List<object>());
+                lock (arr)
+                {
+                    arr.Add(data);
+                }
             }
             catch
             {
@@ -322,7 +338,7 @@ namespace net.xBei.WebApi.Repository
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             // The loop ends as soon as the queue is empty. Later enqueues restart it through
-            // StartAsync with isRunning set.
+            // StartAsync with isRunning set; one that came while the loop was ending restarts it here.
             while (!stoppingToken.IsCancellationRequested && !queue.IsEmpty)
             {
                 IEnumerable<Task> taskList = this.GetRunningTaskList();
@@ -344,6 +360,11 @@ namespace net.xBei.WebApi.Repository
                 await Task.Delay(MillisecondsDelay, stoppingToken);
             }
             isRunning = false;
+            if (!stoppingToken.IsCancellationRequested && !queue.IsEmpty && !isRunning)
+            {
+                isRunning = true;
+                _ = StartAsync(CancellationToken.None);
+            }
         }
 
         private int GetRunningTaskCount()

@@ -32,7 +32,7 @@ namespace net.xBei.WebApi.Models.Response
         {
             return new FileContentResult(buffer, contentType)
             {
-                FileDownloadName = System.Web.HttpUtility.UrlEncode(fileName),
+                FileDownloadName = fileName,
                 EnableRangeProcessing = true
             };
         }
@@ -41,7 +41,7 @@ namespace net.xBei.WebApi.Models.Response
         {
             return new FileStreamResult(stream, contentType)
             {
-                FileDownloadName = System.Web.HttpUtility.UrlEncode(fileName),
+                FileDownloadName = fileName,
                 EnableRangeProcessing = true
             };
         }
@@ -51,20 +51,26 @@ namespace net.xBei.WebApi.Models.Response
             context.HttpContext.Response.ContentType = ContentType;
             // Gives both a plain filename and an RFC 5987 filename* so clients that do not read
             // filename* still get a name.
-            context.HttpContext.Response.Headers.Add("Content-Disposition", "attachment; filename=\"" + System.Web.HttpUtility.UrlEncode(FileName) + "\"; filename*=UTF-8''" + System.Web.HttpUtility.UrlEncode(FileName, System.Text.Encoding.UTF8));
-            using (FileStream fileStream = File.OpenRead(this.file))
+            context.HttpContext.Response.Headers.Add("Content-Disposition", "attachment; filename=\"" + Uri.EscapeDataString(FileName) + "\"; filename*=UTF-8''" + Uri.EscapeDataString(FileName));
+            try
             {
-                await fileStream.CopyToAsync(context.HttpContext.Response.Body);
-            }
-            // Deletion runs after the copy and is retried every 100 ms for as long as DeleteFile
-            // returns false; it never gives up.
-            TaskRun(async (string tmpFile) =>
-            {
-                while (!net.xBei.Helper.IOHelper.DeleteFile(tmpFile))
+                using (FileStream fileStream = File.OpenRead(this.file))
                 {
-                    await Task.Delay(100);
+                    await fileStream.CopyToAsync(context.HttpContext.Response.Body);
                 }
-            }, this.file);
+            }
+            finally
+            {
+                // Deletion runs after the copy, also when it fails, and is retried every 100 ms for
+                // as long as DeleteFile returns false; it never gives up.
+                TaskRun(async (string tmpFile) =>
+                {
+                    while (!net.xBei.Helper.IOHelper.DeleteFile(tmpFile))
+                    {
+                        await Task.Delay(100);
+                    }
+                }, this.file);
+            }
         }
 
         private static void TaskRun(Func<string, Task> action, string tmpFile)
