@@ -17,12 +17,12 @@ namespace net.xBei.WebApi.Filters
         /// </summary>
         EventService eventService;
         public const string EventKey = "ApiLogger";
-        private readonly Stopwatch Timmer; //计时器，用来记录方法执行时间
+        private readonly Stopwatch timer; //计时器，用来记录方法执行时间
         private DateTime begin;
         public ApiTimerFilter(EventService eventService)
         {
             this.eventService = eventService;
-            Timmer = new Stopwatch();
+            timer = new Stopwatch();
         }
         /// <summary>
         /// 在Action执行之后
@@ -34,19 +34,19 @@ namespace net.xBei.WebApi.Filters
         /// <summary>
         /// The cast result is not checked, so a non-controller action would throw here.
         /// </summary>
-        private void ActionExecuted(ControllerActionDescriptor methodInfo)
+        private void ActionExecuted(ControllerActionDescriptor actionDescriptor)
         {
-            Timmer.Stop();
+            timer.Stop();
             //记录统计数据
             eventService.FireAsync(EventKey, new EventData
             {
-                Service = GetService(methodInfo.DisplayName?.Trim()),
-                Controller = methodInfo.ControllerName,
-                Action = methodInfo.ActionName,
-                DisplayName = methodInfo.DisplayName,
-                Route = methodInfo.AttributeRouteInfo?.Template ?? string.Empty,
+                Service = GetService(actionDescriptor.DisplayName?.Trim()),
+                Controller = actionDescriptor.ControllerName,
+                Action = actionDescriptor.ActionName,
+                DisplayName = actionDescriptor.DisplayName,
+                Route = actionDescriptor.AttributeRouteInfo?.Template ?? string.Empty,
                 Start = begin,
-                Elapsed = Timmer.Elapsed,
+                Elapsed = timer.Elapsed,
             });
         }
 
@@ -54,26 +54,26 @@ namespace net.xBei.WebApi.Filters
         /// 解析结束时间段执行的服务器API
         /// 如：Method (Project)
         /// </summary>
-        /// <param name="str"></param>
+        /// <param name="displayName"></param>
         /// <returns></returns>
-        private static string GetService(string str)
+        private static string GetService(string displayName)
         {
-            if (string.IsNullOrWhiteSpace(str))
+            if (string.IsNullOrWhiteSpace(displayName))
             {
                 return string.Empty;
             }
 
             // Example: "Api.Users.Get (MyProject)" yields "MyProject", assuming the string ends
             // with ')'.
-            int start = str.IndexOf('(');
+            int start = displayName.IndexOf('(');
 
             // With no '(' or a '(' at index 0, the full string is returned unchanged.
             if (start > 0)
             {
-                var tmp = str[(start + 1)..];
+                var tmp = displayName[(start + 1)..];
                 return tmp[0..^1];
             }
-            return str;
+            return displayName;
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace net.xBei.WebApi.Filters
         public void OnActionExecuting(ActionExecutingContext context)
         {
             begin = DateTime.UtcNow;
-            Timmer.Start();
+            timer.Start();
         }
         /// <summary>
         /// 收集统计数据的类

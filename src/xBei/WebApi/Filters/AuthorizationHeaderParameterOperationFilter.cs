@@ -24,12 +24,12 @@ namespace net.xBei.WebApi.Filters
 
             // Only global or endpoint filters of type AuthorizeFilter count; AllowAnonymous
             // anywhere turns the marking off.
-            bool AuthorizeAttrs = filterDescriptors.Select(filterInfo => filterInfo.Filter)
+            bool hasAuthorizeFilter = filterDescriptors.Select(filterInfo => filterInfo.Filter)
                .Any(filter => filter is AuthorizeFilter);
-            bool AllowAnonymousAttrs = filterDescriptors.Select(filterInfo => filterInfo.Filter)
+            bool allowAnonymous = filterDescriptors.Select(filterInfo => filterInfo.Filter)
                 .Any(filter => filter is IAllowAnonymousFilter) || apiDescription.ActionDescriptor.EndpointMetadata.Any(item => item is IAllowAnonymous);
 
-            if (AuthorizeAttrs && !AllowAnonymousAttrs)
+            if (hasAuthorizeFilter && !allowAnonymous)
             {
                 /*
                  "security": [

@@ -11,14 +11,14 @@ namespace net.xBei.WebApi.Helper
             => user.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/sid");
 
         /// <summary>
-        /// Returns dv when the claim is missing, blank or not an int.
+        /// Returns defaultValue when the claim is missing, blank or not an int.
         /// </summary>
-        public static int GetIntValue(this ClaimsPrincipal user, string claimType, int dv)
+        public static int GetIntValue(this ClaimsPrincipal user, string claimType, int defaultValue)
         {
-            string? v = user.FindFirstValue(claimType);
-            return string.IsNullOrWhiteSpace(v) || !int.TryParse(v, out int r)
-                ? dv
-                : r;
+            string? value = user.FindFirstValue(claimType);
+            return string.IsNullOrWhiteSpace(value) || !int.TryParse(value, out int result)
+                ? defaultValue
+                : result;
         }
     }
 }

@@ -25,10 +25,10 @@ namespace net.xBei.WebApi.Helper
             {
                 return configuration.GetValue<T>(path);
             }
-            string[] arr = path.Split(".");
+            string[] segments = path.Split(".");
             return configuration
-                .GetSection(arr[0])
-                .GetValueByPath<T>(string.Join('.', arr.Skip(1)));
+                .GetSection(segments[0])
+                .GetValueByPath<T>(string.Join('.', segments.Skip(1)));
         }
 
         public static (IServiceCollection services, IConfiguration configuration) SetupConfigurations(
@@ -38,17 +38,17 @@ namespace net.xBei.WebApi.Helper
         }
 
         /// <summary>
-        /// Binds Settings from the section named by AutoLoadConfigurationsAttribute, or from the
+        /// Binds TSettings from the section named by AutoLoadConfigurationsAttribute, or from the
         /// type name when the attribute is absent.
         /// </summary>
-        public static (IServiceCollection services, IConfiguration configuration) Configure<Settings>(
-            this (IServiceCollection services, IConfiguration configuration) inc)
-            where Settings : class, Configurations.IAutoLoadConfigurations
+        public static (IServiceCollection services, IConfiguration configuration) Configure<TSettings>(
+            this (IServiceCollection services, IConfiguration configuration) setup)
+            where TSettings : class, Configurations.IAutoLoadConfigurations
         {
-            var type = typeof(Settings);
+            var type = typeof(TSettings);
             var autoAttr = type.GetCustomAttribute<Configurations.AutoLoadConfigurationsAttribute>();
-            _ = inc.services.Configure<Settings>(inc.configuration.GetSection(autoAttr?.SectionName ?? type.Name));
-            return inc;
+            _ = setup.services.Configure<TSettings>(setup.configuration.GetSection(autoAttr?.SectionName ?? type.Name));
+            return setup;
         }
     }
 }

@@ -43,11 +43,11 @@ namespace net.xBei.WebApi.Repository
         /// Unlike GetApiUrl, the path is used exactly as given, with no api/version prefix and no
         /// {version} substitution.
         /// </summary>
-        public Uri BuildUrl(string patch, Func<Uri, Uri> setQuery = null)
+        public Uri BuildUrl(string path, Func<Uri, Uri> setQuery = null)
         {
             var url = new UriBuilder(settings.Endpoint)
             {
-                Path = patch
+                Path = path
             }.Uri;
 
             return setQuery?.Invoke(url) ?? url;
@@ -315,19 +315,19 @@ namespace net.xBei.WebApi.Repository
             }
         }
 
-        private static async Task<T> FixBadRequestAsync<T>(HttpResponseMessage r)
+        private static async Task<T> FixBadRequestAsync<T>(HttpResponseMessage response)
         {
             try
             {
-                string str = await r.Content.ReadAsStringAsync();
+                string content = await response.Content.ReadAsStringAsync();
 
-                if (JsonHelper.TryDeserialize(str, out T response))
+                if (JsonHelper.TryDeserialize(content, out T result))
                 {
-                    return response;
+                    return result;
                 }
 
                 // ApiCallerException, so CatchAsync and ExecuteResultAsync turn it into a response.
-                throw new ApiCallerException(r.RequestMessage, r, str);
+                throw new ApiCallerException(response.RequestMessage, response, content);
             }
             catch
             {

@@ -117,18 +117,18 @@ namespace net.xBei.WebApi.Repository
         /// <summary>
         /// Removes every handler under the key, not one handler by name.
         /// </summary>
-        public EventService RemoveEvent(string eventName)
+        public EventService RemoveEvent(string eventKey)
         {
             this.services = null;
-            if (!this.events.ContainsKey(eventName))
+            if (!this.events.ContainsKey(eventKey))
             {
                 return this;
             }
-            if (!this.events.TryRemove(eventName, out List<object>? v))
+            if (!this.events.TryRemove(eventKey, out List<object>? eventBinds))
             {
                 return this;
             }
-            v?.Clear();
+            eventBinds?.Clear();
             return this;
         }
 
@@ -143,18 +143,18 @@ namespace net.xBei.WebApi.Repository
             {
                 return this;
             }
-            if (!this.events.TryGetValue(eventKey, out List<object>? v))
+            if (!this.events.TryGetValue(eventKey, out List<object>? eventBinds))
             {
                 return this;
             }
 
-            if (v == null)
+            if (eventBinds == null)
             {
                 return this;
             }
-            lock (v)
+            lock (eventBinds)
             {
-                foreach (object data in v)
+                foreach (object data in eventBinds)
                 {
                     // The argument must be the same delegate that was passed to On for Equals to hold.
                     if (data is Event<T> tEvent
@@ -162,7 +162,7 @@ namespace net.xBei.WebApi.Repository
                         && tEvent.Handler.Equals(handler)
                         )
                     {
-                        v.Remove(data);
+                        eventBinds.Remove(data);
                         logger.LogInformation("注销事件：{eventName}", eventKey);
                         // Breaking right after the Remove keeps the foreach from reading the list
                         // after it has changed.
@@ -170,7 +170,7 @@ namespace net.xBei.WebApi.Repository
                     }
                 }
             }
-            if (v.Count == 0)
+            if (eventBinds.Count == 0)
             {
                 this.events.TryRemove(eventKey, out _);
             }
@@ -190,12 +190,12 @@ namespace net.xBei.WebApi.Repository
         {
             try
             {
-                if (this.events.TryGetValue(eventKey, out List<object>? v))
+                if (this.events.TryGetValue(eventKey, out List<object>? eventBinds))
                 {
                     object[] items;
-                    lock (v)
+                    lock (eventBinds)
                     {
-                        items = v.ToArray();
+                        items = eventBinds.ToArray();
                     }
                     foreach (var item in items)
                     {
@@ -232,10 +232,10 @@ namespace net.xBei.WebApi.Repository
                 logger.LogWarning("EventService 触发 {eventName} 失败 -- 没有对应的事件。{data}", eventKey, JsonHelper.ToJson(data));
                 // Same get-or-create pattern as On; the first fire for a key creates the list that
                 // later fires append to.
-                var arr = this.eventList.GetOrAdd(eventKey, _ => new List<object>());
-                lock (arr)
+                var dataList = this.eventList.GetOrAdd(eventKey, _ => new List<object>());
+                lock (dataList)
                 {
-                    arr.Add(data);
+                    dataList.Add(data);
                 }
             }
             catch
@@ -316,13 +316,13 @@ namespace net.xBei.WebApi.Repository
             // replayed here. The handler only enqueues and restarts the worker when it is idle.
             eventService.On(new Event<T>(this, async (T data) =>
             {
-                bool r = this.Enqueue(data);
+                bool enqueued = this.Enqueue(data);
                 if (!isRunning)
                 {
                     isRunning = true;
                     await StartAsync(CancellationToken.None);
                 }
-                return r;
+                return enqueued;
             }));
             // Restoring the saved queue runs in the background after a short delay, so the
             // constructor does not wait for it.
