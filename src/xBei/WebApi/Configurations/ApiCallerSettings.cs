@@ -1,6 +1,5 @@
-using System    ;
+using System;
 using System.Collections.Generic;
-using net.xBei.WebApi.Configurations;
 
 namespace net.xBei.WebApi.Configurations
 {
@@ -23,7 +22,7 @@ namespace net.xBei.WebApi.Configurations
             /// <summary>
             /// Defaults to "v1" when the configuration does not set it.
             /// </summary>
-            public string Version { get; set; }= "v1";
+            public string Version { get; set; } = "v1";
         }
     }
 }

@@ -14,7 +14,7 @@ namespace net.xBei.WebApi.Controller
         /// <summary>
         /// An empty string is returned when there is no remote address, for example in test hosts.
         /// </summary>
-        protected string IpAddress => (Request.HttpContext.Connection.RemoteIpAddress ?? null)?.ToString() ?? string.Empty;
+        protected string IpAddress => Request.HttpContext.Connection.RemoteIpAddress?.ToString() ?? string.Empty;
         protected Microsoft.Extensions.Logging.ILogger Logger { get; }
 
         /// <summary>
@@ -72,8 +72,7 @@ namespace net.xBei.WebApi.Controller
                 throw new NullReferenceException("未初始化AuthorizationRepository");
             }
 
-            var result = await AuthorizationRepository.CheckUserPermissionAsync(userId, controller, action, permissionKey);
-            return result;
+            return await AuthorizationRepository.CheckUserPermissionAsync(userId, controller, action, permissionKey);
         }
 
         /// <summary>
@@ -86,8 +85,7 @@ namespace net.xBei.WebApi.Controller
             {
                 throw new NullReferenceException("未初始化AuthorizationRepository");
             }
-            var result = await AuthorizationRepository.IsBackUserAsync(UserId);
-            return result;
+            return await AuthorizationRepository.IsBackUserAsync(UserId);
         }
 
         protected async Task<bool> IsBackUserAsync(int userId)
@@ -96,8 +94,7 @@ namespace net.xBei.WebApi.Controller
             {
                 throw new NullReferenceException("未初始化AuthorizationRepository");
             }
-            var result = await AuthorizationRepository.IsBackUserAsync(userId);
-            return result;
+            return await AuthorizationRepository.IsBackUserAsync(userId);
         }
     
         /// <summary>
@@ -110,8 +107,7 @@ namespace net.xBei.WebApi.Controller
             {
                 throw new NullReferenceException("未初始化AuthorizationRepository");
             }
-            var result = await AuthorizationRepository.IsAdminAsync(UserId);
-            return result;
+            return await AuthorizationRepository.IsAdminAsync(UserId);
         }
         /// <summary>
         /// 判断用户是否是管理员
@@ -124,8 +120,7 @@ namespace net.xBei.WebApi.Controller
             {
                 throw new NullReferenceException("未初始化AuthorizationRepository");
             }
-            var result = await AuthorizationRepository.IsAdminAsync(userId);
-            return result;
+            return await AuthorizationRepository.IsAdminAsync(userId);
         }
 
 

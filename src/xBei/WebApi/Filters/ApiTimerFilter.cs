@@ -70,8 +70,7 @@ namespace net.xBei.WebApi.Filters
             // With no '(' or a '(' at index 0, the full string is returned unchanged.
             if (start > 0)
             {
-                var tmp = displayName[(start + 1)..];
-                return tmp[0..^1];
+                return displayName[(start + 1)..^1];
             }
             return displayName;
         }

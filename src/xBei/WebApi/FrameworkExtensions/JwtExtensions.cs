@@ -235,9 +235,7 @@ namespace net.xBei.WebApi.FrameworkExtensions
             //      UserName: 登录用户名
             var sessionKey = "USER:LOGIN:SESSION:" + sessionId;
 
-            var userId = await redisManager.HashGetAsync(sessionKey, "UserId", string.Empty);
-
-            return userId;
+            return await redisManager.HashGetAsync(sessionKey, "UserId", string.Empty);
         }
         /// <summary>
         /// 检查客户端Session信息是否与服务端一致
@@ -250,16 +248,15 @@ namespace net.xBei.WebApi.FrameworkExtensions
         {
             //检查sessionId是否有效
             //获取登录用户Id（从Jwt解析中读取userId）
-            var userIdInToken = userId;
             // A missing user name or Sid claim fails before any Redis call is made.
-            if (string.IsNullOrWhiteSpace(userIdInToken) || string.IsNullOrWhiteSpace(sessionId))
+            if (string.IsNullOrWhiteSpace(userId) || string.IsNullOrWhiteSpace(sessionId))
             {
                 return false;
             }
             var sessionUserId = await redisManager.GetUserIdBySessionIdInRedisAsync(sessionId);
             //判断sessionId中的UserId是否与当前UserId一致
             //不一致则标记为token校验错误
-            return userIdInToken == sessionUserId;
+            return userId == sessionUserId;
         }
 
     }

@@ -40,7 +40,7 @@ namespace net.xBei.WebApi.FrameworkExtensions
                 options.InputFormatters.Add(new TextPlainInputFormatter());
                 // The XML formatter is added after the JSON one, so XML is used only when it is
                 // negotiated.
-                options.OutputFormatters.Add(item: new XmlSerializerOutputFormatter(new System.Xml.XmlWriterSettings { Encoding = System.Text.Encoding.UTF8 }));
+                options.OutputFormatters.Add(new XmlSerializerOutputFormatter(new System.Xml.XmlWriterSettings { Encoding = Encoding.UTF8 }));
             });
             services.AddSingleton<ObsoleteActionFilter>();
             return services;

@@ -307,7 +307,7 @@ namespace net.xBei.WebApi.Repository
                             // A string result is read as raw text and wrapped in quotes so it
                             // parses as a JSON string literal; a body that is already quoted JSON
                             // ends up with doubled quotes.
-                            return (T)JsonHelper.TryDeserialize<T>("\"" + await response.Content.ReadAsStringAsync() + "\"");
+                            return JsonHelper.TryDeserialize<T>("\"" + await response.Content.ReadAsStringAsync() + "\"");
                         }
 
                         return await response.Content.ReadFromJsonAsync<T>();
@@ -317,22 +317,15 @@ namespace net.xBei.WebApi.Repository
 
         private static async Task<T> FixBadRequestAsync<T>(HttpResponseMessage response)
         {
-            try
-            {
-                string content = await response.Content.ReadAsStringAsync();
+            string content = await response.Content.ReadAsStringAsync();
 
-                if (JsonHelper.TryDeserialize(content, out T result))
-                {
-                    return result;
-                }
-
-                // ApiCallerException, so CatchAsync and ExecuteResultAsync turn it into a response.
-                throw new ApiCallerException(response.RequestMessage, response, content);
-            }
-            catch
+            if (JsonHelper.TryDeserialize(content, out T result))
             {
-                throw;
+                return result;
             }
+
+            // ApiCallerException, so CatchAsync and ExecuteResultAsync turn it into a response.
+            throw new ApiCallerException(response.RequestMessage, response, content);
         }
 
         /// <summary>

@@ -188,59 +188,52 @@ namespace net.xBei.WebApi.Repository
         /// </summary>
         public async Task FireAsync<T>(string eventKey, T data)
         {
-            try
+            if (this.events.TryGetValue(eventKey, out List<object>? eventBinds))
             {
-                if (this.events.TryGetValue(eventKey, out List<object>? eventBinds))
+                object[] items;
+                lock (eventBinds)
                 {
-                    object[] items;
-                    lock (eventBinds)
+                    items = eventBinds.ToArray();
+                }
+                foreach (var item in items)
+                {
+                    // Each handler gets up to 3 attempts. Success means it did not throw; the
+                    // bool it returns is ignored.
+                    for (int t = 0; t < 3; t++)
                     {
-                        items = eventBinds.ToArray();
-                    }
-                    foreach (var item in items)
-                    {
-                        // Each handler gets up to 3 attempts. Success means it did not throw; the
-                        // bool it returns is ignored.
-                        for (int t = 0; t < 3; t++)
+                        try
                         {
-                            try
-                            {
-                                await ((Event<T>)item).Handler(data);
-                                break;
-                            }
-                            catch (InvalidCastException ex)
-                            {
-                                logger.LogError(ex, "EventService 触发 {eventName} 失败： 数据类型不匹配，需要：{typeName}"
-                                    , eventKey
-                                    , item.GetType().GetProperty("EventDataType")?.GetValue<Type>(item)?.FullName ?? ex.Message
-                                    );
-                                // A type mismatch never succeeds on retry, so it stops the whole
-                                // fire, including the handlers still waiting.
-                                throw;
-                            }
-                            catch (Exception ex)
-                            {
-                                logger.LogError(ex, "EventService 触发 {eventName} [{times}] 失败", eventKey, t);
-                                // The backoff grows as 0, 300, then 600 ms. After the third
-                                // failure the handler is given up and the next one runs.
-                                await Task.Delay(300 * t);
-                            }
+                            await ((Event<T>)item).Handler(data);
+                            break;
+                        }
+                        catch (InvalidCastException ex)
+                        {
+                            logger.LogError(ex, "EventService 触发 {eventName} 失败： 数据类型不匹配，需要：{typeName}"
+                                , eventKey
+                                , item.GetType().GetProperty("EventDataType")?.GetValue<Type>(item)?.FullName ?? ex.Message
+                                );
+                            // A type mismatch never succeeds on retry, so it stops the whole
+                            // fire, including the handlers still waiting.
+                            throw;
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.LogError(ex, "EventService 触发 {eventName} [{times}] 失败", eventKey, t);
+                            // The backoff grows as 0, 300, then 600 ms. After the third
+                            // failure the handler is given up and the next one runs.
+                            await Task.Delay(300 * t);
                         }
                     }
-                    return;
                 }
-                logger.LogWarning("EventService 触发 {eventName} 失败 -- 没有对应的事件。{data}", eventKey, JsonHelper.ToJson(data));
-                // Same get-or-create pattern as On; the first fire for a key creates the list that
-                // later fires append to.
-                var dataList = this.eventList.GetOrAdd(eventKey, _ => new List<object>());
-                lock (dataList)
-                {
-                    dataList.Add(data);
-                }
+                return;
             }
-            catch
+            logger.LogWarning("EventService 触发 {eventName} 失败 -- 没有对应的事件。{data}", eventKey, JsonHelper.ToJson(data));
+            // Same get-or-create pattern as On; the first fire for a key creates the list that
+            // later fires append to.
+            var dataList = this.eventList.GetOrAdd(eventKey, _ => new List<object>());
+            lock (dataList)
             {
-                throw;
+                dataList.Add(data);
             }
         }
     }

@@ -20,12 +20,11 @@ namespace net.xBei.WebApi.Models.Response
         public static IActionResult Create(string file, string contentType, string fileName)
         {
             // The result owns the opened stream, which is disposed after the response is written.
-            FileStreamResult fileStreamResult = new FileStreamResult(File.OpenRead(file), contentType)
+            return new FileStreamResult(File.OpenRead(file), contentType)
             {
                 FileDownloadName = fileName,
                 EnableRangeProcessing = true
             };
-            return fileStreamResult;
         }
 
         public static IActionResult Create(byte[] buffer, string contentType, string fileName)
