@@ -29,7 +29,7 @@ namespace example
 
         [HttpGet("permission")]
         public async Task<IActionResult> Permission([FromQuery] string controller, [FromQuery] string action, string key = "A")
-            => await CheckUserPermissionAsync(UserId, controller, action, key) ? Success() : Error("没有权限", 403);
+            => await CheckUserPermissionAsync(UserId, controller, action, key) ? Success() : Error("没有权限", StatusCodes.Status403Forbidden);
 
         [AllowAnonymous, HttpPost("echo")]
         public IActionResult Echo([FromBody] string text) => Success(text);

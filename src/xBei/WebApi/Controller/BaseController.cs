@@ -189,7 +189,7 @@ namespace net.xBei.WebApi.Controller
         protected async Task<IActionResult> NotImplementedAsync()
         {
             // The 404 goes only in the body code; the HTTP status is still 200.
-            return await ErrorAsync("未实现",404);
+            return await ErrorAsync("未实现", StatusCodes.Status404NotFound);
         }
 
 

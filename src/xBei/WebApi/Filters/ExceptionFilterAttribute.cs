@@ -16,7 +16,7 @@ namespace net.xBei.WebApi.Filters
         {
             // The response body never includes exception details; every error returns the same 500
             // message.
-            context.Result = new OkObjectResult(new { result = false, code = 500, message = "服务异常" }) { StatusCode = StatusCodes.Status500InternalServerError };
+            context.Result = new OkObjectResult(new { result = false, code = StatusCodes.Status500InternalServerError, message = "服务异常" }) { StatusCode = StatusCodes.Status500InternalServerError };
         }
     }
 }

@@ -8,7 +8,7 @@ namespace net.xBei.WebApi.Helper
     public static class AuthorizationHelper
     {
         public static string? GetSid(this ClaimsPrincipal user)
-            => user.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/sid");
+            => user.FindFirstValue(ClaimTypes.Sid);
 
         /// <summary>
         /// Returns defaultValue when the claim is missing, blank or not an int.

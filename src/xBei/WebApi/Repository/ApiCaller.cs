@@ -7,6 +7,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Threading.Tasks;
 
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
 using net.xBei.Helper;
@@ -79,7 +80,7 @@ namespace net.xBei.WebApi.Repository
                 LogError(client, ex.Request, logger, ex.Response, ex);
                 return new ResponseData<TResult>()
                 {
-                    Code = 401,
+                    Code = StatusCodes.Status401Unauthorized,
                     Success = false,
                     Message = "需要登录"
                 };
@@ -256,7 +257,7 @@ namespace net.xBei.WebApi.Repository
                 LogError(client, ex.Request, logger, ex.Response, ex);
                 return new ResponseData<T>()
                 {
-                    Code = 401,
+                    Code = StatusCodes.Status401Unauthorized,
                     Success = false,
                     Message = "需要登录"
                 };

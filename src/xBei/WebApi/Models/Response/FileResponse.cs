@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
 namespace net.xBei.WebApi.Models.Response
@@ -46,7 +47,7 @@ namespace net.xBei.WebApi.Models.Response
         }
         public async Task ExecuteResultAsync(ActionContext context)
         {
-            context.HttpContext.Response.StatusCode = 200;
+            context.HttpContext.Response.StatusCode = StatusCodes.Status200OK;
             context.HttpContext.Response.ContentType = ContentType;
             // Gives both a plain filename and an RFC 5987 filename* so clients that do not read
             // filename* still get a name.
